@@ -1,0 +1,7 @@
+namespace BraroVo
+{
+    static class Program
+    {
+        public static string StartupLink;
+    }
+}
