@@ -11,7 +11,7 @@ namespace BraroVo
     {
         // ── Moteur web : lancé une fois, scindé en phases ───────────
 
-        private async Task InitWebView()
+        private async Task InitAsync()
         {
             // Runs once at startup. Any failure to create the environment closes the form and
             // returns, so the setup steps and timers below only run once env exists.
@@ -142,9 +142,9 @@ namespace BraroVo
             ApplyZoom();
             c.NavigationStarting += OnNavigationStarting;
             c.NavigationCompleted += OnNavigationCompleted;
-            c.ContentLoading += delegate(object s, CoreWebView2ContentLoadingEventArgs e) { ApplyDocumentFade(); };
-            c.DOMContentLoaded += delegate(object s, CoreWebView2DOMContentLoadedEventArgs e) { ApplyDocumentFade(); };
-            c.WebResourceResponseReceived += delegate(object s, CoreWebView2WebResourceResponseReceivedEventArgs e) { ApplyDocumentFade(); };
+            c.ContentLoading += OnContentLoading;
+            c.DOMContentLoaded += OnDomContentLoaded;
+            c.WebResourceResponseReceived += OnResourceResponse;
             c.NewWindowRequested += OnNewWindow;
             c.DocumentTitleChanged += delegate(object s, object e2)
             {

@@ -9,7 +9,7 @@ namespace BraroVo
 {
     public partial class MainForm : Form
     {
-        private async System.Threading.Tasks.Task RebuildEngine()
+        private async System.Threading.Tasks.Task RestartEngine()
         {
             try
             {
@@ -108,7 +108,7 @@ namespace BraroVo
             }
         }
 
-        private async void Pursue(string redirect)
+        private async void EnterSoftware(string redirect)
         {
             // Preparation counters restart from zero for every attempt.
             prepPct = 0;

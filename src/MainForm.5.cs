@@ -10,7 +10,7 @@ namespace BraroVo
 {
     public partial class MainForm : Form
     {
-        async void OnWebMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
+        async void OnOverlayMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
             Dictionary<string, object> message;
             try { message = Json.Read(e.WebMessageAsJson); }
@@ -28,7 +28,7 @@ namespace BraroVo
                             {
                                 string link = Program.StartupLink;
                                 Program.StartupLink = null;
-                                After(2100, () => OpenStartupLink(link));
+                                After(2100, () => OnProtocol(link));
                             }
                             break;
                         }

@@ -14,7 +14,7 @@ namespace BraroVo
         {
             try
             {
-                string json = await Http.GetStringAsync("https://directory.example/api/search-schools.php?limit=100&q=" + Uri.EscapeDataString(q == null ? "" : q));
+                string json = await Http.GetStringAsync(Config.DirectoryUrl + "/api/search-schools.php?limit=100&q=" + Uri.EscapeDataString(q == null ? "" : q));
                 var res = Json.Read(json);
                 object v;
                 res.TryGetValue("schools", out v);
@@ -24,7 +24,7 @@ namespace BraroVo
             catch (Exception ex) { Probe.Log("search: " + ex.Message); return new object[] { new Dictionary<string, object> { { "error", "Annuaire injoignable : vérifiez votre connexion internet." } } }; }
         }
 
-        async Task PickSchool(Dictionary<string, object> m)
+        async Task SelectSchool(Dictionary<string, object> m)
         {
             var s = new School();
             s.Id = Json.Str(m, "id");
@@ -71,7 +71,7 @@ namespace BraroVo
             ShowView("login", null);
         }
 
-        async Task ForgetLock()
+        async Task ForgotPin()
         {
             LockService.Forget();
             Probe.Info("lock_forgotten", null);

@@ -37,7 +37,7 @@ public partial class MainForm : Form
         }
     }
 
-    struct CopyData
+    internal struct CopyData
     {
         public nint dwData;
         public int cbData;

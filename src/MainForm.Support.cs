@@ -105,7 +105,7 @@ namespace BraroVo
         }
 
         // Lecture d'empreinte pour la récupération d'accès.
-        async void RecoverByFinger()
+        async void RecoverFinger()
         {
             StopFinger();
             for (int i = 0; i < 20 && Biometric.Busy; i++) await Task.Delay(100);
@@ -135,7 +135,7 @@ namespace BraroVo
 
         // Réponses du support aux demandes de cet ordinateur : chaque demande
         // connue du serveur est marquée reçue, une nouvelle réponse est notifiée.
-        async void SupportRefs()
+        async void RefreshTickets()
         {
             try
             {
@@ -173,7 +173,7 @@ namespace BraroVo
             }
             catch (Exception ex) { Probe.Log("tickets: " + ex.Message); Post("tickets", new Dictionary<string, object> { { "items", Tickets().ToArray() } }); }
         }
-        async void SupportInfo()
+        async void LoadSupportContacts()
         {
             try
             {
@@ -186,7 +186,7 @@ namespace BraroVo
 
         // Renouvelle le jeton tant que le serveur est joignable, au plus une
         // fois toutes les 11 h.
-        async void RenewIfOnline()
+        async void RenewSignIn()
         {
             try
             {

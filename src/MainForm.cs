@@ -191,7 +191,7 @@ namespace BraroVo
         /// school server.
         /// </summary>
         private bool CanWorkOffline => Auth.SignedIn && OfflineRole && (HasLocalCopy || LanClient.Paired);
-        private static bool OfflineRole
+        internal static bool OfflineRole
         {
             get
             {
@@ -445,7 +445,7 @@ chrome.webview.postMessage({edu:'theme-capture',kind:kind,page:location.href,bas
                 // On garde la copie locale tant qu'il reste des saisies à envoyer.
                 var st = LocalStore.Current;
                 // Only the Pending queue decides whether the local copy is kept.
-                bool keep = st != null && (st.Pending(LocalStore.Q.Pending).Count > 0);
+                bool keep = st != null && (st.Pending(1).Count > 0);
                 LocalStore.CloseCurrent();
                 // Wiping needs both a user id and a host.
                 if (!keep && u != "" && h != "") LocalStore.WipeAccount(h, u);
@@ -490,10 +490,10 @@ chrome.webview.postMessage({edu:'theme-capture',kind:kind,page:location.href,bas
         /// <summary>
         /// A faulted check counts as unavailable. Result is read only when the task did not fault.
         /// </summary>
-        private bool OnHelloChecked(Task<bool> task) => helloAvailable = !task.IsFaulted && task.Result;
+        private bool OnHelloAvailability(Task<bool> task) => helloAvailable = !task.IsFaulted && task.Result;
         private void CheckFinger() { fingerAvailable = Biometric.Available(); fingerChecked = true; }
-        private void OnRenewTick(object s, EventArgs e) => RenewSignIn();
-        private void OnTicketsTick(object s, EventArgs e)
+        private void OnHalfDayTick(object s, EventArgs e) => RenewSignIn();
+        private void OnTenMinuteTick(object s, EventArgs e)
         {
             if (Tickets().Any(tk => Json.Str(tk, "reply") == "")) RefreshTickets();
         }
@@ -531,19 +531,19 @@ chrome.webview.postMessage({edu:'theme-capture',kind:kind,page:location.href,bas
             // is still counted.
             PrepProgress(f + span * (1 - Math.Exp(-prepResources / 25.0)), null);
         }
-        private static void OnContextMenuRequested(object s, CoreWebView2ContextMenuRequestedEventArgs e)
+        private static void OnWebContextMenuRequested(object s, CoreWebView2ContextMenuRequestedEventArgs e)
         {
             // A copy is iterated because items are removed from the live collection.
             foreach (var item in e.MenuItems.ToList())
                 if (item.Name == "inspectElement" || item.Name == "saveAs" || item.Name == "viewPageSource" || item.Name == "share" || item.Name == "webCapture")
                     e.MenuItems.Remove(item);
         }
-        private void RetryIfOffline() { if (view == "offline") Retry(); }
-        private void HidePrepareOverlay() { if (view == "prepare") HideOverlay(); }
-        private void OnDiagStep(Dictionary<string, object> d) => BeginInvokeSafe(() => Post("diag-step", new Dictionary<string, object> { ["item"] = d }));
-        private static string DiagLine(Dictionary<string, object> d)
+        private void RetryFromOffline() { if (view == "offline") Retry(); }
+        private void OnPrepareTimeout() { if (view == "prepare") HideOverlay(); }
+        private void PostDiagnosticStep(Dictionary<string, object> d) => BeginInvokeSafe(() => Post("diag-step", new Dictionary<string, object> { ["item"] = d }));
+        private static string FormatDiagnosticLine(Dictionary<string, object> d)
             => Json.Str(d, "title") + " : " + Json.Str(d, "state") + " — " + Json.Str(d, "detail");
-        private void OnUnlocked()
+        private void UnlockByFinger()
         {
             // A repeated unlock is ignored.
             if (!locked) return;
@@ -553,9 +553,9 @@ chrome.webview.postMessage({edu:'theme-capture',kind:kind,page:location.href,bas
             if (siteReady) HideOverlay(); else EnterSoftware("");
         }
 
-        private void OnFingerState(string state) => BeginInvokeSafe(() => Post("finger-state",
+        private void OnRecoverFingerState(string state) => BeginInvokeSafe(() => Post("finger-state",
             new Dictionary<string, object> { ["context"] = "recover", ["state"] = state }));
 
-        private void OnFingerRecovered() => Recovered("fingerprint");
+        private void FinishRecover() => Recovered("fingerprint");
     }
 }

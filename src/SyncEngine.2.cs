@@ -13,7 +13,7 @@ using System.Windows.Forms;
 
 namespace BraroVo
 {
-    public static class SyncEngine
+    public static partial class SyncEngine
     {
         /// <summary>
         /// This is replaced on every report. Callers turned away by the gate receive it as is.
