@@ -47,6 +47,10 @@ namespace BraroVo
         int offlineAttempt, ticketAttempts;
         DateTime lastTicketAt;
         List<Dictionary<string, object>> lastDiagnostic;
+#if MONO_HOST
+        // Mono's Windows Forms has no DeviceDpi: the screen's DPI comes from Ui.Scale.
+        new int DeviceDpi => (int)Math.Round(96 * Ui.Scale);
+#endif
 
         public MainForm()
         {

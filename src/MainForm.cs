@@ -159,11 +159,13 @@ namespace BraroVo
             if (zoomScreen != "" && ScreenKey != zoomScreen) ApplyZoom();
         }
 
+#if !MONO_HOST
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
             ApplyZoom();
         }
+#endif
 
         public static void OpenExternal(string url)
         {
