@@ -1,0 +1,8 @@
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BraroVo.Tests;
+
+[CollectionDefinition("ui")]
+public class UiCollection { }
