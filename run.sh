@@ -1,6 +1,7 @@
 #!/bin/sh
 # Builds, tests and starts BraroVo Pro off Windows, with the stand-ins of stubs/.
-#   ./run.sh test    build everything and run the tests (Xvfb, loopback only)
+#   ./run.sh test    build everything and run the tests (Xvfb, loopback only); more arguments
+#                    go to dotnet test (e.g. --filter StartTests)
 #   ./run.sh start   start the school server stand-in and the program beside it
 # Run as root on Debian: missing packages are installed with apt-get.
 set -e
@@ -28,12 +29,13 @@ isolated() { unshare -n sh -c 'ip link set lo up && exec "$@"' sh "$@"; }
 
 case "$1" in
   test)
+    shift
     setup
     dotnet build tests/BraroVo.Tests/BraroVo.Tests.csproj -nologo -v q
     # A fresh home for the program's data; dotnet keeps its own.
     export DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}" NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
     export HOME="$(mktemp -d)" SCHOOL_SERVER="$top/stubs/SchoolServer/bin/Debug/net10.0/SchoolServer.dll"
-    isolated xvfb-run -a -s "-screen 0 1600x900x24" dotnet test tests/BraroVo.Tests/BraroVo.Tests.csproj --no-build --nologo
+    isolated xvfb-run -a -s "-screen 0 1600x900x24" dotnet test tests/BraroVo.Tests/BraroVo.Tests.csproj --no-build --nologo "$@"
     ;;
   start)
     shift

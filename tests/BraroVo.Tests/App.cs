@@ -15,7 +15,7 @@ namespace BraroVo.Tests;
 
 // The program's own MainForm on one UI thread (Windows Forms under Xvfb), the WebView2 stand-in
 // playing the pages, and a fresh data folder for each test.
-public sealed class App : IDisposable
+public sealed partial class App : IDisposable
 {
     public const string Shell = "https://app.brarovo/shell.html";
     static Control ui;
