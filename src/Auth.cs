@@ -122,6 +122,9 @@ namespace BraroVo
             Settings.Set("jwt", Json.Str(acc, "token"));
             Settings.Set("jwt_refresh", Json.Str(acc, "refresh"));
             Settings.Set("jwt_school", s.Url);
+            // The refresh checks the returned user against user_id, which still names the
+            // account being left.
+            Settings.Set("user_id", Json.Str(acc, "user_id"));
             var r = await RefreshAsync(s);
             if (!r.Ok) { SignOut(); return Fail("Session expirée pour ce compte : reconnectez-vous."); }
             return r;

@@ -192,8 +192,9 @@ namespace BraroVo
                 // GetFullPath collapses ".." segments before the prefix check. A null or empty
                 // path throws and ends up in the catch.
                 string full = Path.GetFullPath(path ?? "");
-                // Only existing files whose full path begins with Folder are acted on.
-                if (!full.StartsWith(Folder, StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
+                // Only existing files inside Folder are acted on; the separator keeps a sibling
+                // folder whose name starts the same (e.g. "BraroVo Pro (ancien)") out.
+                if (!full.StartsWith(Folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
                     return "Fichier introuvable (déplacé ou supprimé).";
                 switch (action)
                 {

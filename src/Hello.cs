@@ -56,8 +56,13 @@ namespace BraroVo
                 Windows.Foundation.IAsyncOperation<UserConsentVerificationResult> op;
                 // The interop factory lets the prompt be owned by the given window. Without it, or
                 // without a window handle, the prompt has no owner.
+#if MONO_HOST
+                // Mono has no WinRT activation factory: the call ends the calling thread.
+                IUserConsentVerifierInterop interop = null;
+#else
                 var interop = System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeMarshal
                     .GetActivationFactory(typeof(UserConsentVerifier)) as IUserConsentVerifierInterop;
+#endif
                 if (interop != null && window != IntPtr.Zero)
                 {
                     // The IID of the IAsyncOperation instantiation is requested, so the returned

@@ -71,6 +71,8 @@ namespace BraroVo
             Controls.Add(progress);
             Controls.Add(pill);
             overlay.BringToFront();
+            // The saved location is kept only with a manual start position.
+            StartPosition = FormStartPosition.Manual;
             RestoreWindow();
 
             idleTimer.Tick += OnIdleTick;

@@ -191,11 +191,12 @@ namespace BraroVo {
                     if (bytes.Length == 0 || bytes.Length > max) return null;
                     var mime = res.Content.Headers.ContentType != null ? res.Content.Headers.ContentType.MediaType : "";
                     var low = url.Split('?', '#')[0].ToLowerInvariant();
+                    // An HTML response (a sign-in or error page) is never embedded as an asset.
+                    if (mime.Contains("html")) return null;
                     // For fonts and SVG the file extension sets the type, whatever the server
                     // sent.
                     if (low.EndsWith(".woff2")) mime = "font/woff2"; else if (low.EndsWith(".woff")) mime = "font/woff"; else if (low.EndsWith(".ttf")) mime = "font/ttf"; else if (low.EndsWith(".otf")) mime = "font/otf"; else if (low.EndsWith(".svg")) mime = "image/svg+xml";
-                    // An HTML response is never embedded as an asset.
-                    if (string.IsNullOrEmpty(mime) || mime.Contains("html")) return null;
+                    if (string.IsNullOrEmpty(mime)) return null;
                     return "data:" + mime + ";base64," + Convert.ToBase64String(bytes);
                 }
             } catch { return null; }

@@ -38,7 +38,8 @@ public static class Sync
                 {
                     bool pull = Store.CanPull(u.Role, name);
                     bool push = pull && Writable.Contains(name) && Store.CanPush(u.Role, name);
-                    entities.Add(new JsonObject { ["name"] = name, ["idField"] = Store.Tables[name].IdField, ["pull"] = pull, ["push"] = push });
+                    // The entity says what the table allows; the access map, what this account may do.
+                    entities.Add(new JsonObject { ["name"] = name, ["idField"] = Store.Tables[name].IdField, ["pull"] = true, ["push"] = Writable.Contains(name) });
                     access[name] = new JsonObject { ["pull"] = pull, ["push"] = push };
                 }
             return J(new JsonObject { ["entities"] = entities, ["access"] = access, ["schemaVersion"] = Store.D.SchemaVersion });

@@ -40,8 +40,9 @@ public sealed partial class App : IDisposable
         ready.Wait();
     }
 
-    public static void OnUi(Action a) { ui.Invoke(a); }
-    public static T OnUi<T>(Func<T> f) { return (T)ui.Invoke(f); }
+    static Control Ui() { lock (typeof(App)) EnsureUi(); return ui; }
+    public static void OnUi(Action a) { Ui().Invoke(a); }
+    public static T OnUi<T>(Func<T> f) { return (T)Ui().Invoke(f); }
 
     /// <summary>Empties the program's data and the statics that cache it.</summary>
     public static void Fresh()
@@ -65,7 +66,6 @@ public sealed partial class App : IDisposable
     /// <summary>Starts the window; the data set up before (school, session) is what it finds.</summary>
     public App(bool fresh = true)
     {
-        lock (typeof(App)) EnsureUi();
         if (fresh) Fresh();
         StandIn.Output += OnLine;
         OnUi(() => { Form = new MainForm(); Form.Show(); });
@@ -113,6 +113,29 @@ public sealed partial class App : IDisposable
         return Post("view", d => Json.Str(d, "view") == name, seconds);
     }
 
+    /// <summary>The next navigation of that address (a prefix) that ends as said.</summary>
+    public string Navigated(string prefix, string end = "ok", int seconds = 20)
+    {
+        return Next(l => l.StartsWith("webview2 navigate " + prefix) && l.EndsWith(" " + end), seconds);
+    }
+
+    /// <summary>Waits until the condition holds, checked on the UI thread (state no output line announces).</summary>
+    public static void Until(Func<bool> condition, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!OnUi(condition))
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("condition not met");
+            Thread.Sleep(50);
+        }
+    }
+
+    /// <summary>A private field of the window's toolbar (its status, notice, download text).</summary>
+    public T Bar<T>(string name)
+    {
+        return OnUi(() => (T)typeof(Toolbar).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Field<Toolbar>("bar")));
+    }
+
     public T Field<T>(string name)
     {
         return OnUi(() => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form));
@@ -126,6 +149,13 @@ public sealed partial class App : IDisposable
     public void Dispose()
     {
         StandIn.Output -= OnLine;
-        OnUi(() => Form.Dispose());
+        // Disposing a form stops none of its timers: a closed window's network checks would
+        // mark the next test's network as down.
+        OnUi(() =>
+        {
+            foreach (var f in typeof(MainForm).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(System.Windows.Forms.Timer)))
+                ((System.Windows.Forms.Timer)f.GetValue(Form)).Stop();
+            Form.Dispose();
+        });
     }
 }

@@ -47,6 +47,8 @@ public sealed class Server : IDisposable
         var r = Auth.Login(s, user, pass).Result;
         if (!r.Ok) throw new InvalidOperationException("sign-in: " + r.Error);
         if (pin != null && LockService.SetPin(pin) != null) throw new InvalidOperationException("pin");
+        // The X server has had no input since it started: a long run must not lock by itself.
+        LockService.IdleMinutes = 60;
     }
 
     /// <summary>A call of the school's side (admin routes).</summary>
