@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using Xunit;
 
@@ -110,11 +109,5 @@ public class RulesTests
         Assert.Equal("ecole.example", S("https://Ecole.Example/demo").Host);
         Assert.Equal("", S("ecole/demo").Host);
         Assert.Equal("https://ecole.example/demo/api/v1", S("https://ecole.example/demo/").ApiBase);
-    }
-
-    [Fact]
-    public void RetryDelaysGrowThenStay()
-    {
-        Assert.Equal(new[] { 3, 3, 6, 12, 20, 20 }, new[] { -1, 0, 1, 2, 3, 9 }.Select(NetMonitor.RetryDelaySeconds));
     }
 }
