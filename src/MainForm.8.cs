@@ -221,6 +221,8 @@ namespace BraroVo
                 return;
             }
             offlineAttempt = 0;
+            // A school page shown again ends the offline mode, whichever way the user left it.
+            if (inOffline) { inOffline = false; UpdateSyncStatus(SyncEngine.Last); }
             if (!siteReady) { siteReady = true; AfterSignedIn(); }
             if (!locked && (view == "prepare" || view == "offline")) HideOverlay();
             CheckWebSession(url);

@@ -57,6 +57,14 @@ public class OfflineTests
         Assert.Equal(new[] { "pres-1" }, Items(app.Rpc("queue")).Select(o => Json.Str(App.Map(o), "op")));
         Assert.Single(Items(app.Rpc("rows", new { entity = "discipline" })));
 
+        // The toolbar's back to the school's page ends the offline mode as well.
+        App.OnUi(() => app.Form.Command("back"));
+        app.Navigated(server.SchoolUrl + "/tableau-de-bord.php");
+        Assert.False(app.Field<bool>("inOffline"));
+        Assert.DoesNotContain("hors ligne", app.Bar<string>("status"));
+        app.Page("{\"cmd\":\"offline-open\"}");
+        app.Navigated(App.OfflinePage);
+
         app.Page("{\"type\":\"go-online\"}", App.OfflinePage);
         app.SyncDone();
         App.Until(() => app.Web.Source == server.SchoolUrl + "/tableau-de-bord.php");
