@@ -44,7 +44,7 @@ case "$1" in
     mkdir -p .run/home
     export HOME="$top/.run/home" MONO_IOMAP=all
     isolated sh -c '
-      dotnet stubs/SchoolServer/bin/Debug/net10.0/SchoolServer.dll --port "${SCHOOL_PORT:-18080}" > .run/server.log 2>&1 &
+      dotnet stubs/SchoolServer/bin/Debug/net10.0/SchoolServer.dll --port "${SCHOOL_PORT:-18080}" --state .run/school-state.json > .run/server.log 2>&1 &
       server=$!; trap "kill $server" EXIT
       until grep -q "^listening" .run/server.log; do sleep 0.2; kill -0 $server || exit 1; done
       export BRAROVO_DIRECTORY_URL=$(sed -n "s/^listening //p" .run/server.log)

@@ -1,6 +1,6 @@
 // Stand-in for the school's server, its web site and the school directory, used only to run and
 // test the program here. It serves on loopback only, from a data file, and keeps its state in
-// memory. Usage: dotnet SchoolServer.dll [--port N] [--data path]
+// memory, or in the state file given. Usage: dotnet SchoolServer.dll [--port N] [--data path] [--state path]
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -10,15 +10,17 @@ using SchoolServer;
 using static SchoolServer.Http;
 
 int port = 0;
-string dataPath = Path.Combine(AppContext.BaseDirectory, "school.json");
+string dataPath = Path.Combine(AppContext.BaseDirectory, "school.json"), statePath = null;
 for (int i = 0; i < args.Length; i++)
 {
     if (args[i] == "--port" && i + 1 < args.Length) port = int.Parse(args[++i], CultureInfo.InvariantCulture);
     else if (args[i] == "--data" && i + 1 < args.Length) dataPath = Path.GetFullPath(args[++i]);
-    else { Console.Error.WriteLine("usage: dotnet SchoolServer.dll [--port N] [--data path]"); return 2; }
+    else if (args[i] == "--state" && i + 1 < args.Length) statePath = Path.GetFullPath(args[++i]);
+    else { Console.Error.WriteLine("usage: dotnet SchoolServer.dll [--port N] [--data path] [--state path]"); return 2; }
 }
 
 Store.Load(dataPath);
+if (statePath != null) Store.Restore(statePath);
 Files.Make();
 
 // Port 0 picks a free loopback port; a port taken between the pick and the bind is picked again.
@@ -55,6 +57,7 @@ static WebApplication Build(int port)
     // Loopback only: 127.0.0.1 and ::1.
     builder.WebHost.ConfigureKestrel(k => k.ListenLocalhost(port));
     var app = builder.Build();
+    app.Use(async (ctx, next) => { await next(ctx); Store.Save(); });
 
     Api.Map(app.MapGroup("/" + Store.D.School.Slug + "/api/v1"));
     Site.Map(app.MapGroup("/" + Store.D.School.Slug));

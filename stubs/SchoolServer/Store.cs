@@ -1,5 +1,6 @@
 // Stand-in for the school's server, its web site and the school directory, used only to run and
-// test the program here. This file holds the data file's shape and the in-memory state.
+// test the program here. This file holds the data file's shape and the state, in memory or kept in
+// a state file between starts.
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -149,18 +150,38 @@ public static class Store
     public static string SchoolUrl => Base + "/" + D.School.Slug;
     public static string LogoUrl => SchoolUrl + "/img/logo.png";
 
-    public static readonly Dictionary<string, Grant> Grants = new();
-    public static readonly Dictionary<string, PendingDevice> Pending = new();
-    public static readonly Dictionary<int, HashSet<string>> ApprovedFingerprints = new();
-    public static readonly Dictionary<string, WebTicket> WebTickets = new();
-    public static readonly Dictionary<string, int> SiteSessions = new();
-    public static readonly HashSet<string> UsedParentCodes = new();
-    public static readonly List<Ticket> Tickets = new();
-    public static readonly Dictionary<string, int> EventCounts = new();
-    public static readonly List<JsonObject> Watched = new();
-    public static readonly Dictionary<string, Table> Tables = new();
+    public static Dictionary<string, Grant> Grants = new();
+    public static Dictionary<string, PendingDevice> Pending = new();
+    public static Dictionary<int, HashSet<string>> ApprovedFingerprints = new();
+    public static Dictionary<string, WebTicket> WebTickets = new();
+    public static Dictionary<string, int> SiteSessions = new();
+    public static HashSet<string> UsedParentCodes = new();
+    public static List<Ticket> Tickets = new();
+    public static Dictionary<string, int> EventCounts = new();
+    public static List<JsonObject> Watched = new();
+    public static Dictionary<string, Table> Tables = new();
     public static long LastUntil;
     static int nextUserId = 1;
+
+    // What the server issued and what the program changed, as kept in the state file.
+    sealed class Kept
+    {
+        public List<User> Users;
+        public Dictionary<string, Grant> Grants;
+        public Dictionary<string, PendingDevice> Pending;
+        public Dictionary<int, HashSet<string>> ApprovedFingerprints;
+        public Dictionary<string, WebTicket> WebTickets;
+        public Dictionary<string, int> SiteSessions;
+        public HashSet<string> UsedParentCodes;
+        public List<Ticket> Tickets;
+        public Dictionary<string, int> EventCounts;
+        public List<JsonObject> Watched;
+        public Dictionary<string, Table> Tables;
+        public long LastUntil;
+    }
+
+    static readonly JsonSerializerOptions KeptJson = new() { IncludeFields = true };
+    static string statePath, savedState;
 
     public static readonly JsonSerializerOptions JsonOut = new()
     {
@@ -189,6 +210,37 @@ public static class Store
             foreach (var r in t.Rows) if (long.TryParse(IdOf(t, r), out var n) && n > max) max = n;
             t.NextNumericId = max + 1;
             Tables[name] = t;
+        }
+    }
+
+    // Takes up the state file's state when there is one; from then on Save writes it there.
+    public static void Restore(string path)
+    {
+        statePath = path;
+        if (!File.Exists(path)) return;
+        var k = JsonSerializer.Deserialize<Kept>(savedState = File.ReadAllText(path), KeptJson);
+        D.Users = k.Users; Grants = k.Grants; Pending = k.Pending; ApprovedFingerprints = k.ApprovedFingerprints;
+        WebTickets = k.WebTickets; SiteSessions = k.SiteSessions; UsedParentCodes = k.UsedParentCodes; Tickets = k.Tickets;
+        EventCounts = k.EventCounts; Watched = k.Watched; Tables = k.Tables; LastUntil = k.LastUntil;
+        nextUserId = D.Users.Count == 0 ? 1 : D.Users.Max(u => u.Id) + 1;
+    }
+
+    // Writes the state file when the state has changed since it was last read or written.
+    public static void Save()
+    {
+        if (statePath == null) return;
+        lock (Gate)
+        {
+            var text = JsonSerializer.Serialize(new Kept
+            {
+                Users = D.Users, Grants = Grants, Pending = Pending, ApprovedFingerprints = ApprovedFingerprints,
+                WebTickets = WebTickets, SiteSessions = SiteSessions, UsedParentCodes = UsedParentCodes, Tickets = Tickets,
+                EventCounts = EventCounts, Watched = Watched, Tables = Tables, LastUntil = LastUntil
+            }, KeptJson);
+            if (text == savedState) return;
+            File.WriteAllText(statePath + ".tmp", text);
+            File.Move(statePath + ".tmp", statePath, true);
+            savedState = text;
         }
     }
 
