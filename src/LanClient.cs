@@ -156,9 +156,13 @@ namespace BraroVo
             }
             if (address == "" || thumb == "") return "Choisissez d'abord un serveur.";
             var db = LocalStore.Current;
+            // Made once and kept: the school server gives the token only to the holder of this key.
+            var key = Settings.Get("lan_key", "");
+            if (key == "") Settings.Set("lan_key", key = LanServer.NewToken());
             var body = new Dictionary<string, object>
             {
                 { "deviceId", Settings.InstallId },
+                { "key", key },
                 { "deviceName", Auth.DeviceName },
                 { "user", Auth.UserName },
                 { "role", Auth.UserRole },

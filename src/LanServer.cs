@@ -163,28 +163,33 @@ namespace BraroVo
 
         public static void Decide(string deviceId, string decision)
         {
-            var list = Devices();
-            var d = list.FirstOrDefault(x => Json.Str(x, "id") == deviceId);
-            if (d == null) return;
-            if (decision == "approve")
+            // The list is read, changed and saved under one lock, so a pairing request at the
+            // same time cannot overwrite the decision.
+            lock (DevGate)
             {
-                d["status"] = "approved";
-                if (Json.Str(d, "token") == "") d["token"] = NewToken();
+                var list = Devices();
+                var d = list.FirstOrDefault(x => Json.Str(x, "id") == deviceId);
+                if (d == null) return;
+                if (decision == "approve")
+                {
+                    d["status"] = "approved";
+                    if (Json.Str(d, "token") == "") d["token"] = NewToken();
+                }
+                else if (decision == "deny")
+                {
+                    d["status"] = "denied";
+                    d["token"] = "";
+                }
+                else if (decision == "revoke")
+                {
+                    list.Remove(d);
+                }
+                SaveDevices(list);
             }
-            else if (decision == "deny")
-            {
-                d["status"] = "denied";
-                d["token"] = "";
-            }
-            else if (decision == "revoke")
-            {
-                list.Remove(d);
-            }
-            SaveDevices(list);
             Probe.Info("lan_device", new Dictionary<string, object> { ["decision"] = decision });
         }
 
-        static string NewToken()
+        internal static string NewToken()
         {
             var b = new byte[32];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
@@ -450,35 +455,44 @@ namespace BraroVo
                 if (s != "" && s != school.Host)
                     return Err(ref status, 403, "other_school", "Ce serveur appartient à une autre école.");
 
-                var list = Devices();
-                var dev = list.FirstOrDefault(x => Json.Str(x, "id") == deviceId);
-                if (dev == null)
+                Dictionary<string, object> dev;
+                bool own;
+                lock (DevGate)
                 {
-                    dev = new Dictionary<string, object>
+                    var list = Devices();
+                    dev = list.FirstOrDefault(x => Json.Str(x, "id") == deviceId);
+                    if (dev == null)
                     {
-                        ["id"] = deviceId, ["status"] = "pending", ["token"] = "",
-                        ["at"] = DateTime.Now.ToString("dd/MM/yyyy HH:mm")
-                    };
-                    list.Add(dev);
-                }
-                // Only refresh descriptive info while not yet approved, so a device
-                // that is already approved cannot later change who it claims to be.
-                if (Json.Str(dev, "status") != "approved")
-                {
-                    dev["name"] = Trim(Json.Str(body, "deviceName"), 80);
-                    dev["user"] = Trim(Json.Str(body, "user"), 80);
-                    dev["role"] = Trim(Json.Str(body, "role"), 40);
-                    dev["uid"] = Trim(Json.Str(body, "uid"), 20);
-                    dev["access"] = body.ContainsKey("access") ? body["access"] : null;
-                    dev["ip"] = remote == null ? "" : remote.Address.ToString();
-                    SaveDevices(list);
+                        // The key the device sends with its first request proves later requests
+                        // to be its own: the device id alone is no secret.
+                        dev = new Dictionary<string, object>
+                        {
+                            ["id"] = deviceId, ["status"] = "pending", ["token"] = "",
+                            ["key"] = Json.Str(body, "key"),
+                            ["at"] = DateTime.Now.ToString("dd/MM/yyyy HH:mm")
+                        };
+                        list.Add(dev);
+                    }
+                    own = Json.Str(dev, "key") == Json.Str(body, "key");
+                    // Only refresh descriptive info while not yet approved, and only for the
+                    // device itself, so that no request can change who it claims to be.
+                    if (Json.Str(dev, "status") != "approved" && own)
+                    {
+                        dev["name"] = Trim(Json.Str(body, "deviceName"), 80);
+                        dev["user"] = Trim(Json.Str(body, "user"), 80);
+                        dev["role"] = Trim(Json.Str(body, "role"), 40);
+                        dev["uid"] = Trim(Json.Str(body, "uid"), 20);
+                        dev["access"] = body.ContainsKey("access") ? body["access"] : null;
+                        dev["ip"] = remote == null ? "" : remote.Address.ToString();
+                        SaveDevices(list);
+                    }
                 }
 
                 string st = Json.Str(dev, "status");
                 return new Dictionary<string, object>
                 {
                     ["status"] = st,
-                    ["token"] = st == "approved" ? Json.Str(dev, "token") : "",
+                    ["token"] = st == "approved" && own ? Json.Str(dev, "token") : "",
                     ["machine"] = Environment.MachineName
                 };
             }
@@ -507,9 +521,10 @@ namespace BraroVo
             {
                 bool serverSays = !serverAccess.ContainsKey(entity)
                     || Json.Bool(serverAccess[entity] as Dictionary<string, object>, kind);
-                bool deviceSays = devAccess != null && devAccess.ContainsKey(entity)
-                    ? Json.Bool(devAccess[entity] as Dictionary<string, object>, kind)
-                    : RoleDefault(Json.Str(devInfo, "role"), entity, kind);
+                // The access map the device sent can only narrow what its role allows.
+                bool deviceSays = RoleDefault(Json.Str(devInfo, "role"), entity, kind)
+                    && (devAccess == null || !devAccess.ContainsKey(entity)
+                        || Json.Bool(devAccess[entity] as Dictionary<string, object>, kind));
                 return serverSays && deviceSays;
             };
 
