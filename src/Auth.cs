@@ -58,14 +58,16 @@ namespace BraroVo
 
         /// <summary>
         /// Order matters: jwt_refresh is updated before SaveAccount, so when r.Refresh is empty the
-        /// saved account falls back to the refresh token already kept.
+        /// saved account falls back to the refresh token already kept for the same user.
         /// </summary>
         static void Apply(AuthResult r, School s)
         {
             Settings.Set("jwt", r.Token);
             // Un login/pull sans refresh (ex. connexion parent) ne doit PAS effacer
-            // le refresh existant — sinon la session expire sans recours.
+            // le refresh existant du même compte — sinon la session expire sans recours.
+            // Another account's refresh token is dropped, never saved with this one.
             if (r.Refresh != "") Settings.Set("jwt_refresh", r.Refresh);
+            else if (Json.Str(r.User, "id") != "" && Json.Str(r.User, "id") != Settings.Get("user_id", "")) Settings.Remove("jwt_refresh");
             Settings.Set("jwt_school", s.Url);
             Settings.Set("user_id", Json.Str(r.User, "id"));
             Settings.Set("user_name", FirstNonEmpty(Json.Str(r.User, "displayName"), Json.Str(r.User, "username")));

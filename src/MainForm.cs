@@ -446,7 +446,7 @@ chrome.webview.postMessage({edu:'theme-capture',kind:kind,page:location.href,bas
                 string u = Settings.Get("user_id", ""), h = school.Host;
                 // On garde la copie locale tant qu'il reste des saisies à envoyer.
                 var st = LocalStore.Current;
-                // Only the Pending queue decides whether the local copy is kept.
+                // Any entry not yet sent (pending, retry or lan) keeps the local copy.
                 bool keep = st != null && (st.Pending(1).Count > 0);
                 LocalStore.CloseCurrent();
                 // Wiping needs both a user id and a host.

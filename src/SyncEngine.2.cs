@@ -298,8 +298,9 @@ namespace BraroVo
             if (!t.Lan) store.Meta("access", access == null ? "" : Json.Write(access));
             // Changement de schéma serveur → resynchronisation complète.
             string sv = Json.Str(manifest, "schemaVersion");
-            // The new version is saved before any table is fetched.
-            if (sv != "" && store.Meta("schema_server") != sv) { full = true; store.Meta("schema_server", sv); }
+            // The new version is saved only once every table has been fetched, so a pull that
+            // stops part way is full again on the next run.
+            if (sv != "" && store.Meta("schema_server") != sv) full = true;
             // Réconciliation périodique (suppressions serveur non remontées) : hebdomadaire.
             if (!t.Lan && (LocalStore.Now - store.MetaLong("last_full")) > 7L * 86400000L) full = true;
 
@@ -361,6 +362,7 @@ namespace BraroVo
                 Report(p);
             }
             if (full && !t.Lan) store.Meta("last_full", LocalStore.Now.ToString(CultureInfo.InvariantCulture));
+            if (sv != "") store.Meta("schema_server", sv);
         }
 
         /// <summary>Jeton de relais, renouvelé à moins de 7 j de son expiration : il permet

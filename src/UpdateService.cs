@@ -185,9 +185,9 @@ namespace BraroVo
                     // été démarré, quel que soit le fichier du paquet.
                     string appPath = Process.GetCurrentProcess().MainModule.FileName;
 
-                    for (int tries = 0; tries < 60 && OtherAppProcesses(appPath).Any(); tries++) Thread.Sleep(500);
                     foreach (var p in OtherAppProcesses(appPath))
                         try { p.CloseMainWindow(); } catch { }
+                    for (int tries = 0; tries < 60 && OtherAppProcesses(appPath).Any(); tries++) Thread.Sleep(500);
 
                     if (session >= 0)
                         File.WriteAllText(Path.Combine(UpdateChannel.SharedDir, "relaunch.txt"), session.ToString());
@@ -306,7 +306,7 @@ namespace BraroVo
             if (pinned && (result == 0 || result == CERT_E_UNTRUSTEDROOT || result == CERT_E_CHAINING || result == CERT_E_UNTRUSTEDTESTROOT))
                 return null;
             // Repli : signature Authenticode valide et éditeur attendu.
-            if (result == 0 && (signer.GetNameInfo(X509NameType.SimpleName, false) ?? "").IndexOf("AlviTo", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (result == 0 && string.Equals(signer.GetNameInfo(X509NameType.SimpleName, false), "AlviTo", StringComparison.OrdinalIgnoreCase))
                 return null;
             return "signature refusée (0x" + result.ToString("X8") + ", " + signer.Subject + ")";
         }

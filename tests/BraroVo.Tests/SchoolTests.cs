@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -52,10 +53,15 @@ public class SchoolTests
 
         app.Page("{\"cmd\":\"change-school\"}");
         app.View("picker");
+        // An entry still waiting for its retry keeps the local copy through the sign-out.
+        var store = LocalStore.Current;
+        store.Enqueue(new LocalStore.Op { Id = "p1", Entity = "presence", Operation = "INSERT", Payload = new Dictionary<string, object> { { "idEleve", 4 } } }, "idPresence");
+        store.MarkRetry("p1", "Sans réponse du serveur");
         app.Page("{\"cmd\":\"signout\"}");
         var login = app.View("login");
         Assert.False(Json.Bool((Dictionary<string, object>)login["user"], "signedIn"));
         Assert.Equal("", Auth.Token);
         Assert.Single(Auth.Accounts());
+        Assert.True(File.Exists(store.Path));
     }
 }

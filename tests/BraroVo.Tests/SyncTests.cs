@@ -101,6 +101,31 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task ANewServerSchemaKeepsThePullFullUntilEveryTableIsFetched()
+    {
+        using var server = new Server();
+        App.Fresh();
+        server.SignIn("prof.lukusa", "Enseignant2026");
+        var store = LocalStore.Current;
+        Assert.True((await SyncEngine.RunAsync(store, SyncTarget.Cloud(School.Load()))).Ok);
+        Assert.Equal(3L, store.Count("presence"));
+        // The copy was made under an older schema and holds a row the server no longer has.
+        store.Meta("schema_server", "2");
+        store.Upsert("presence", "idPresence", new[] { new Dictionary<string, object> { { "idPresence", 999 } } });
+
+        // The first pull after the change stops once its first table is in.
+        using var stop = new CancellationTokenSource();
+        Action<SyncProgress> cancel = p => { if (p.Label.EndsWith("reçu(s)")) stop.Cancel(); };
+        SyncEngine.Progress += cancel;
+        try { Assert.False((await SyncEngine.RunAsync(store, SyncTarget.Cloud(School.Load()), ct: stop.Token)).Ok); }
+        finally { SyncEngine.Progress -= cancel; }
+        Assert.Equal(4L, store.Count("presence"));
+
+        Assert.True((await SyncEngine.RunAsync(store, SyncTarget.Cloud(School.Load()))).Ok);
+        Assert.Equal(3L, store.Count("presence"));
+    }
+
+    [Fact]
     public void RefreshSaysWhyAPassDidNotStart()
     {
         var online = OfflineHub.IsOnline;
