@@ -48,8 +48,8 @@ namespace BraroVo
             {
                 // Only the Date header is needed, so the body is not waited for. When no school is
                 // set, a fixed address is used instead.
-                var resp = await Http.GetAsync(school.IsSet ? school.ApiBase + "/app/branding.php" : "https://licence.example", HttpCompletionOption.ResponseHeadersRead);
                 // No Date header, or a failed request, gives no clock entry at all.
+                using (var resp = await Http.GetAsync(school.IsSet ? school.ApiBase + "/app/branding.php" : "https://licence.example", HttpCompletionOption.ResponseHeadersRead))
                 if (resp.Headers.Date.HasValue)
                 {
                     // Skew is taken both ways: 7 minutes fast or 7 minutes slow both count as 7

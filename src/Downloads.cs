@@ -97,8 +97,16 @@ namespace BraroVo
                         var timer = new Timer { Interval = 4000 * (n + 1) };
                         // This timer fires once. A Forms timer ticks on the UI thread, where the
                         // WebView2 operation is used.
+                        // A resume that fails ends the download as an interrupted one.
                         timer.Tick += (sx, ex) => { timer.Stop(); timer.Dispose();
-                            try { op.Resume(); } catch { } };
+                            try { op.Resume(); }
+                            catch
+                            {
+                                Live.Remove(op);
+                                Resumes.Remove(op);
+                                Notify(new Dictionary<string, object> { { "name", name }, { "ok", false },
+                                    { "message", "Téléchargement interrompu (" + op.InterruptReason + ")." } });
+                            } };
                         timer.Start();
                         return;
                     }
@@ -110,6 +118,8 @@ namespace BraroVo
                             + op.InterruptReason + ")." } });
                     return;
                 }
+                // Completed: its retry count is no longer needed.
+                Resumes.Remove(op);
                 if (escpos)
                 {
                     // Receipts go straight to the thermal printer.

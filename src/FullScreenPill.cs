@@ -89,7 +89,7 @@ public class FullScreenPill : Control
         Region = new Region(path);
         using var font = new Font("Segoe UI Semibold", 10f);
         using var text = new SolidBrush(Color.White);
-        g.DrawString("✕   Quitter le plein écran  (F11)", font, text, r,
-            new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+        using var centre = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        g.DrawString("✕   Quitter le plein écran  (F11)", font, text, r, centre);
     }
 }

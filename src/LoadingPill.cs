@@ -58,6 +58,9 @@ public class LoadingPill : Control
         anim.Start();
     }
 
+    // The animation timer goes with the control.
+    protected override void Dispose(bool disposing) { if (disposing) anim.Dispose(); base.Dispose(disposing); }
+
     public void End()
     {
         // Ignored while hidden, so calling End before Begin does nothing.
@@ -96,8 +99,8 @@ public class LoadingPill : Control
             : sec > 4 ? "Connexion lente, patience…" : "Chargement" + dots;
         using var f = new Font("Segoe UI Semibold", 9.5f);
         using var b = new SolidBrush(Color.FromArgb(a, 255, 255, 255));
+        using var middle = new StringFormat { LineAlignment = StringAlignment.Center };
         g.DrawString(label, f, b,
-            new RectangleF(ring.Right + Ui.S(12), 0, Width - ring.Right - Ui.S(20), Height),
-            new StringFormat { LineAlignment = StringAlignment.Center });
+            new RectangleF(ring.Right + Ui.S(12), 0, Width - ring.Right - Ui.S(20), Height), middle);
     }
 }

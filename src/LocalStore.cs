@@ -95,38 +95,44 @@ namespace BraroVo
             Account = account;
             Path = FileFor(account);
             db = new SqliteDb(Path);
-            // The master key lives in Settings, not in the database. If that setting is lost,
-            // existing values no longer authenticate and Open returns "" for them.
-            var keyB64 = Settings.Get("offline_key", "");
-            byte[] master;
-            if (keyB64 == "")
+            // A failure past the open (a damaged key, a failing statement) closes the database
+            // before the error goes on, so each new try does not hold one more handle.
+            try
             {
-                master = new byte[32];
-                using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(master);
-                Settings.Set("offline_key", Convert.ToBase64String(master));
+                // The master key lives in Settings, not in the database. If that setting is lost,
+                // existing values no longer authenticate and Open returns "" for them.
+                var keyB64 = Settings.Get("offline_key", "");
+                byte[] master;
+                if (keyB64 == "")
+                {
+                    master = new byte[32];
+                    using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(master);
+                    Settings.Set("offline_key", Convert.ToBase64String(master));
+                }
+                else master = Convert.FromBase64String(keyB64);
+                // Two separate keys come from one master: SHA-256(master + "enc") for AES and
+                // SHA-256(master + "mac") for HMAC.
+                using (var sha = SHA256.Create())
+                {
+                    encKey = sha.ComputeHash(master.Concat(Encoding.ASCII.GetBytes("enc")).ToArray());
+                    macKey = sha.ComputeHash(master.Concat(Encoding.ASCII.GetBytes("mac")).ToArray());
+                }
+                db.Exec("CREATE TABLE IF NOT EXISTS entities("
+                    + "entity TEXT NOT NULL, id TEXT NOT NULL, data BLOB NOT NULL,"
+                    + " updated INTEGER NOT NULL, local INTEGER NOT NULL DEFAULT 0,"
+                    + " PRIMARY KEY(entity, id))");
+                db.Exec("CREATE INDEX IF NOT EXISTS ix_entities_updated ON entities(entity, updated)");
+                db.Exec("CREATE TABLE IF NOT EXISTS outbox("
+                    + "op TEXT PRIMARY KEY, entity TEXT NOT NULL, operation TEXT NOT NULL,"
+                    + " payload BLOB NOT NULL, label BLOB, status TEXT NOT NULL DEFAULT 'pending',"
+                    + " attempts INTEGER NOT NULL DEFAULT 0, error TEXT, created INTEGER NOT NULL,"
+                    + " sent INTEGER, origin TEXT, relay BLOB, server_id TEXT)");
+                db.Exec("CREATE INDEX IF NOT EXISTS ix_outbox_status ON outbox(status, created)");
+                db.Exec("CREATE TABLE IF NOT EXISTS meta(k TEXT PRIMARY KEY, v TEXT)");
+                // The version is written only when absent, so an existing file keeps its stored value.
+                if (Meta("schema") == "") Meta("schema", SchemaVersion.ToString());
             }
-            else master = Convert.FromBase64String(keyB64);
-            // Two separate keys come from one master: SHA-256(master + "enc") for AES and
-            // SHA-256(master + "mac") for HMAC.
-            using (var sha = SHA256.Create())
-            {
-                encKey = sha.ComputeHash(master.Concat(Encoding.ASCII.GetBytes("enc")).ToArray());
-                macKey = sha.ComputeHash(master.Concat(Encoding.ASCII.GetBytes("mac")).ToArray());
-            }
-            db.Exec("CREATE TABLE IF NOT EXISTS entities("
-                + "entity TEXT NOT NULL, id TEXT NOT NULL, data BLOB NOT NULL,"
-                + " updated INTEGER NOT NULL, local INTEGER NOT NULL DEFAULT 0,"
-                + " PRIMARY KEY(entity, id))");
-            db.Exec("CREATE INDEX IF NOT EXISTS ix_entities_updated ON entities(entity, updated)");
-            db.Exec("CREATE TABLE IF NOT EXISTS outbox("
-                + "op TEXT PRIMARY KEY, entity TEXT NOT NULL, operation TEXT NOT NULL,"
-                + " payload BLOB NOT NULL, label BLOB, status TEXT NOT NULL DEFAULT 'pending',"
-                + " attempts INTEGER NOT NULL DEFAULT 0, error TEXT, created INTEGER NOT NULL,"
-                + " sent INTEGER, origin TEXT, relay BLOB, server_id TEXT)");
-            db.Exec("CREATE INDEX IF NOT EXISTS ix_outbox_status ON outbox(status, created)");
-            db.Exec("CREATE TABLE IF NOT EXISTS meta(k TEXT PRIMARY KEY, v TEXT)");
-            // The version is written only when absent, so an existing file keeps its stored value.
-            if (Meta("schema") == "") Meta("schema", SchemaVersion.ToString());
+            catch { db.Dispose(); throw; }
         }
 
         public static long Now

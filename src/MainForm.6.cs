@@ -120,6 +120,12 @@ namespace BraroVo
                         break;
                     }
                 }
+                // Still unanswered when the polling ends: the wait is over, as for an expired request.
+                if (pollToken == token)
+                {
+                    pollToken = null;
+                    Post("auth-error", new Dictionary<string, object> { { "message", "La demande a expiré. Reconnectez-vous." } });
+                }
                 return;
             }
             if (!r.Ok) { Post("auth-error", new Dictionary<string, object> { { "message", r.Error } }); return; }

@@ -34,6 +34,8 @@ public class ProgressStrip : Control
 
     public void Start()  { active = true; pos = 0.02f; target = 0.25f; t.Start(); }
     public void Done()   { active = false; target = 1f; t.Start(); }
+    // The timer goes with the control.
+    protected override void Dispose(bool disposing) { if (disposing) t.Dispose(); base.Dispose(disposing); }
 
     protected override void OnPaint(PaintEventArgs e)
     {

@@ -17,9 +17,13 @@ public sealed class SqliteDb : IDisposable {
     // zeroed so Dispose does not close it again.
     if (rc != 0) { string e = Error(); Sql3.sqlite3_close_v2(db); db = IntPtr.Zero; throw new SqliteException("Ouverture de la base locale impossible : " + e); }
     Sql3.sqlite3_busy_timeout(db, 5000);
-    Exec("PRAGMA journal_mode=WAL");
-    Exec("PRAGMA synchronous=NORMAL");
-    Exec("PRAGMA foreign_keys=ON");
+    // A file that is no database fails here, after the open: the handle is closed before the
+    // error goes on.
+    try {
+      Exec("PRAGMA journal_mode=WAL");
+      Exec("PRAGMA synchronous=NORMAL");
+      Exec("PRAGMA foreign_keys=ON");
+    } catch { Dispose(); throw; }
   }
 
   /// <summary>
@@ -28,7 +32,7 @@ public sealed class SqliteDb : IDisposable {
   static byte[] Utf8(string s) { return Encoding.UTF8.GetBytes((s ?? "") + "\0"); }
   string Error() {
     if (db == IntPtr.Zero) return "base fermée";
-    return Marshal.PtrToStringAnsi(Sql3.sqlite3_errmsg(db)) ?? "erreur inconnue";
+    return Marshal.PtrToStringUni(Sql3.sqlite3_errmsg16(db)) ?? "erreur inconnue";
   }
 
   IntPtr Prepare(string sql, object[] args) {

@@ -177,8 +177,8 @@ namespace BraroVo {
                 Uri abs;
                 // An absolute URI with any other scheme gives null. A protocol-relative one gets
                 // https. A relative one with no base gives null.
-                if (Uri.TryCreate(r, UriKind.Absolute, out abs)) return IsHttp(abs.AbsoluteUri) ? abs.AbsoluteUri : null;
                 if (r.StartsWith("//")) return "https:" + r;
+                if (Uri.TryCreate(r, UriKind.Absolute, out abs)) return IsHttp(abs.AbsoluteUri) ? abs.AbsoluteUri : null;
                 return b == null ? null : new Uri(b, r).AbsoluteUri;
             } catch { return null; }
         }

@@ -180,10 +180,14 @@ namespace BraroVo
         {
             get
             {
-                // Generated once and saved. If the save fails, the id only lasts for this process.
-                var v = Get("install_id", "");
-                if (v == "") { v = Guid.NewGuid().ToString("N"); Set("install_id", v); }
-                return v;
+                // Generated once and saved, under the settings lock so that two first readers get the
+                // same id. If the save fails, the id only lasts for this process.
+                lock (Gate)
+                {
+                    var v = Get("install_id", "");
+                    if (v == "") { v = Guid.NewGuid().ToString("N"); Set("install_id", v); }
+                    return v;
+                }
             }
         }
     }
