@@ -120,7 +120,8 @@ namespace BraroVo
                         break;
                     }
                 }
-                // Still unanswered when the polling ends: the wait is over, as for an expired request.
+                // Still unanswered when the polling ends: the wait is over, as for an expired
+                // request.
                 if (pollToken == token)
                 {
                     pollToken = null;

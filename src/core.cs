@@ -180,8 +180,8 @@ namespace BraroVo
         {
             get
             {
-                // Generated once and saved, under the settings lock so that two first readers get the
-                // same id. If the save fails, the id only lasts for this process.
+                // Generated once and saved, under the settings lock so that two first readers get
+                // the same id. If the save fails, the id only lasts for this process.
                 lock (Gate)
                 {
                     var v = Get("install_id", "");
