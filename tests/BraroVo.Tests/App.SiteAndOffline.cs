@@ -8,7 +8,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace BraroVo.Tests;
 
-// Group B's helpers: the school site, the offline page and the window's timers and toolbar.
+// Helpers of the school site, the offline page and the window's timers and toolbar.
 public sealed partial class App
 {
     public const string OfflinePage = "https://app.brarovo/offline.html";
