@@ -101,8 +101,8 @@ namespace BraroVo
 
             add(Item("engine", "Moteur web Microsoft Edge", "ok", Probe.RuntimeVersion, null));
             add(Updater.Ready != null
-                ? Item("version", "Version de l'application", "warn", "3.1.0 (mise à jour " + Updater.Ready.Version + " prête)", "Cliquez sur « Mettre à jour » dans la barre d'outils.")
-                : Item("version", "Version de l'application", "ok", "3.1.0", null));
+                ? Item("version", "Version de l'application", "warn", Config.Version + " (mise à jour " + Updater.Ready.Version + " prête)", "Cliquez sur « Mettre à jour » dans la barre d'outils.")
+                : Item("version", "Version de l'application", "ok", Config.Version, null));
 
             return list;
         }

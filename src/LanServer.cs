@@ -278,7 +278,7 @@ namespace BraroVo
                     {
                         ["edu"] = "lan", ["school"] = school.Host, ["schoolName"] = school.Name,
                         ["machine"] = Environment.MachineName, ["port"] = Port,
-                        ["thumb"] = Thumbprint, ["version"] = "3.1.0"
+                        ["thumb"] = Thumbprint, ["version"] = Config.Version
                     }));
                     await _udp.SendAsync(reply, reply.Length, r.RemoteEndPoint);
                 }
@@ -440,7 +440,7 @@ namespace BraroVo
                 return new Dictionary<string, object>
                 {
                     ["edu"] = "lan", ["school"] = school.Host, ["schoolName"] = school.Name,
-                    ["machine"] = Environment.MachineName, ["version"] = "3.1.0",
+                    ["machine"] = Environment.MachineName, ["version"] = Config.Version,
                     ["ready"] = store != null
                 };
 

@@ -318,13 +318,13 @@ namespace BraroVo
                         string phone = new string(Json.Str(message, "phone").Where(char.IsDigit).ToArray());
                         if (phone.StartsWith("0") && phone.Length == 10) phone = "243" + phone.Substring(1);
                         if (phone.Length < 9) break;
-                        OpenExternal("https://wa.me/" + phone + "?text=" + Uri.EscapeDataString("Bonjour, j'ai besoin d'aide avec BraroVo Pro (Windows 3.1.0)."));
+                        OpenExternal("https://wa.me/" + phone + "?text=" + Uri.EscapeDataString("Bonjour, j'ai besoin d'aide avec BraroVo Pro (Windows " + Config.Version + ")."));
                         break;
                     }
                     case "whatsapp-support":
                         OpenExternal("https://wa.me/243000000000?text=" + Uri.EscapeDataString(
                             "Bonjour Nordel Systèmes, j'ai besoin d'aide avec BraroVo Pro.\nÉcole : " + school.Name
-                            + "\nUtilisateur : " + Auth.UserName + "\nApplication Windows 3.1.0"));
+                            + "\nUtilisateur : " + Auth.UserName + "\nApplication Windows " + Config.Version));
                         break;
                     case "mail":
                     {
@@ -333,7 +333,7 @@ namespace BraroVo
                         OpenExternal("mailto:" + email
                             + "?subject=" + Uri.EscapeDataString("Assistance BraroVo Pro — " + school.Name)
                             + "&body=" + Uri.EscapeDataString("Bonjour,\n\nÉcole : " + school.Name + "\nUtilisateur : " + Auth.UserName
-                                + "\nApplication Windows 3.1.0\n\nDescription du problème :\n"));
+                                + "\nApplication Windows " + Config.Version + "\n\nDescription du problème :\n"));
                         break;
                     }
                     case "hello-unlock":

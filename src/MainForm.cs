@@ -264,7 +264,7 @@ namespace BraroVo
                 // The flag is cleared before the sign-in check, so the notice shows once even when
                 // not signed in.
                 Program.JustUpdated = false;
-                bar.Toast("BraroVo Pro a été mis à jour en version 3.1.0. Bon travail !");
+                bar.Toast("BraroVo Pro a été mis à jour en version " + Config.Version + ". Bon travail !");
             }
             if (!Auth.SignedIn) return;
             // Only an allowed host runs the school server. Any other account stops it.

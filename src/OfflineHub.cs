@@ -141,7 +141,7 @@ namespace BraroVo {
                                 { "name", s.Name }, { "logo", s.LogoUrl }, { "primary", s.Primary },
                                 { "accent", s.Accent }, { "city", s.City } } },
                             { "access", access }, { "counts", counts },
-                            { "status", Status() }, { "version", "3.1.0" } }, null);
+                            { "status", Status() }, { "version", Config.Version } }, null);
                         break;
                     }
                     case "status":

@@ -27,7 +27,7 @@ namespace BraroVo {
     public const string PrintHookScript =
       "(function(){if(window.__eduPrint)return;window.__eduPrint=1;var orig=window.print;\r\n" +
       "window.print=function(){try{window.chrome.webview.postMessage({edu:'print'});}catch(e){orig.call(window);}};\r\n" +
-      "window.EduDesktop={print:function(fmt){try{window.chrome.webview.postMessage({edu:'print',format:String(fmt||'')});}catch(e){orig.call(window);}},version:'3.1.0'};})();";
+      "window.EduDesktop={print:function(fmt){try{window.chrome.webview.postMessage({edu:'print',format:String(fmt||'')});}catch(e){orig.call(window);}},version:'" + Config.Version + "'};})();";
 
     // ---- Winspool P/Invoke ----
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -98,7 +98,7 @@ namespace BraroVo
                 using (HttpRequestMessage rq = new HttpRequestMessage(method, t.ApiBase.TrimEnd('/') + path))
                 {
                     rq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", t.Token());
-                    rq.Headers.UserAgent.ParseAdd("BraroVoDesktop/3.1.0");
+                    rq.Headers.UserAgent.ParseAdd("BraroVoDesktop/" + Config.Version);
                     if (t.Lan && t.RelayToken != "") rq.Headers.Add("X-Edu-Relay", t.RelayToken);
                     if (body != null) rq.Content = new StringContent(Json.WriteBig(body), Encoding.UTF8, "application/json");
                     using (HttpResponseMessage resp = await http.SendAsync(rq, ct))

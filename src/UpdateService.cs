@@ -154,7 +154,7 @@ namespace BraroVo
                 { hold.Dispose(); File.Delete(dest); return "ce n'est pas un paquet BraroVo Pro"; }
 
                 Version candidate, current;
-                if (!Version.TryParse(version, out candidate) || !Version.TryParse("3.1.0", out current) || candidate <= current)
+                if (!Version.TryParse(version, out candidate) || !Version.TryParse(Config.Version, out current) || candidate <= current)
                 { hold.Dispose(); File.Delete(dest); return "version non plus récente (" + version + ")"; }
 
                 accepted = true;
