@@ -77,7 +77,7 @@ namespace BraroVo
                     foreach (var t in targets.Distinct())
                     {
                         // A failed send to one target must not stop the others.
-                        try { await udp.SendAsync(ping, ping.Length, new IPEndPoint(t, 47821)); } catch { }
+                        try { await udp.SendAsync(ping, ping.Length, new IPEndPoint(t, LanServer.DiscoveryPort)); } catch { }
                     }
                     var until = DateTime.UtcNow.AddMilliseconds(1500);
                     while (DateTime.UtcNow < until)
@@ -173,7 +173,7 @@ namespace BraroVo
             try
             {
                 using (var http = Client(thumb, 10))
-                using (var resp = await http.PostAsync("https://" + address + ":" + 47820 + "/lan/pair",
+                using (var resp = await http.PostAsync("https://" + address + ":" + LanServer.Port + "/lan/pair",
                     new StringContent(Json.Write(body), Encoding.UTF8, "application/json")))
                 {
                     var data = Json.Read(await resp.Content.ReadAsStringAsync());
@@ -225,7 +225,7 @@ namespace BraroVo
             var token = Json.Str(p, "token");
             return new SyncTarget
             {
-                ApiBase = "https://" + address + ":" + 47820 + "/api/v1",
+                ApiBase = "https://" + address + ":" + LanServer.Port + "/api/v1",
                 Name = "Serveur de l'école (" + Json.Str(p, "machine") + ")",
                 Lan = true,
                 Pin = thumb,
@@ -253,7 +253,7 @@ namespace BraroVo
             try
             {
                 using (var http = Client(thumb, 3))
-                using (var resp = await http.GetAsync("https://" + address + ":" + 47820 + "/lan/info"))
+                using (var resp = await http.GetAsync("https://" + address + ":" + LanServer.Port + "/lan/info"))
                     return resp.IsSuccessStatusCode;
             }
             catch { return false; }

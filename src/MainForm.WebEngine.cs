@@ -158,10 +158,7 @@ namespace BraroVo
 
             // The __eduPrint flag stops a second wrap if the script runs twice in a document. If
             // postMessage throws, the page falls back to its own print.
-            await c.AddScriptToExecuteOnDocumentCreatedAsync(
-                "(function(){if(window.__eduPrint)return;window.__eduPrint=1;var orig=window.print;\r\n" +
-                "window.print=function(){try{window.chrome.webview.postMessage({edu:'print'});}catch(e){orig.call(window);}};\r\n" +
-                "window.EduDesktop={print:function(fmt){try{window.chrome.webview.postMessage({edu:'print',format:String(fmt||'')});}catch(e){orig.call(window);}},version:'" + Config.Version + "'};})();");
+            await c.AddScriptToExecuteOnDocumentCreatedAsync(PrintService.PrintHookScript);
             await c.AddScriptToExecuteOnDocumentCreatedAsync(PageFadeScript);
 
             c.WebMessageReceived += OnWebMessage;
@@ -211,7 +208,7 @@ namespace BraroVo
                 Dictionary<string, object> msg = Json.Read(e.WebMessageAsJson);
 
                 // L'interface hors-ligne parle au programme par message.
-                if ((e.Source ?? "").StartsWith("https://app.brarovo/offline.html"))
+                if ((e.Source ?? "").StartsWith(OfflineHub.Url))
                 {
                     // Unknown types fall through to the checks on the edu field.
                     string type = Json.Str(msg, "type");

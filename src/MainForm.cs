@@ -228,7 +228,7 @@ namespace BraroVo
                 {
                     var wv = web.CoreWebView2;
                     // Messages are delivered only while the offline page is the shown document.
-                    if (wv != null && (wv.Source ?? "").StartsWith("https://app.brarovo/offline.html"))
+                    if (wv != null && (wv.Source ?? "").StartsWith(OfflineHub.Url))
                         wv.PostWebMessageAsJson(json);
                 }
                 catch { }
@@ -285,48 +285,7 @@ namespace BraroVo
                 if (wv == null || !ThemeCache.Due()) return;
                 // Capture only from a page on the school's own host.
                 if (!Uri.TryCreate(wv.Source, UriKind.Absolute, out var u) || !string.Equals(u.Host, school.Host, StringComparison.OrdinalIgnoreCase)) return;
-                // The script runs only in the top frame of a page with the sidebar layout. It
-                // gathers stylesheets from this page and a few fetched pages, skipping framework
-                // sheets from pages with another layout. It strips scripts and on* handlers from a
-                // body clone, makes image and link URLs absolute, replaces the content slot with
-                // #edu-offline-root, and posts the result to the host. Its own errors are
-                // swallowed inside the script.
-                wv.ExecuteScriptAsync(@"(async function(){try{
-if(window.top!==window)return;
-var side=document.querySelector('.main-sidebar'),cw=document.querySelector('.content-wrapper');
-if(!side||!cw)return;
-var portal=document.body.classList.contains('staff-portal');
-var kind=portal?'portal':'admin';
-var links=[].slice.call(document.querySelectorAll('link[rel~=stylesheet][href]'));
-var base='';links.some(function(l){var h=l.href,i=h.indexOf(portal?'portal_personnel/portal.css':'css/layout.css');if(i>0){base=h.slice(0,i);return true}return false});
-if(!base)return;
-var entries=[],seen={};
-function add(e){var k=e.href?'h:'+e.href.split('?')[0]:'t:'+e.text.length+':'+e.text.slice(0,200);if(seen[k])return;seen[k]=1;entries.push(e)}
-var FW=/bootstrap|adminlte|font-?awesome|fonts\.googleapis|\/css\/layout\.css|portal\.css|staff-shell\.css|discipline-ui|salaires-ui/i;
-function harvest(doc,url,own,scope){var root=scope?doc.querySelector(scope):doc;if(!root)return;
- [].slice.call(root.querySelectorAll('link[rel~=stylesheet][href],style')).forEach(function(n){
-  if(n.tagName==='STYLE'){var t=n.textContent||'';if(t.trim()&&t.length<400000)add({text:t,base:url});return}
-  var h=new URL(n.getAttribute('href'),url).href;if(!own&&FW.test(h))return;if(/^https?:/.test(h))add({href:h})})}
-harvest(document,location.href,true,null);
-var pages=portal?['portal_personnel/evaluations.php','portal_personnel/cahier.php']
- :['comptabilite/interfaceEnregistrerPaiement.php','presence/interfaceAppelEleves.php','discipline/interfaceSignalerIncident.php','evaluations/interfaceevaluation.php'];
-for(var i=0;i<pages.length;i++){try{var r=await fetch(base+pages[i],{credentials:'same-origin',cache:'no-store'});
- if(!r.ok||(r.headers.get('content-type')||'').indexOf('html')<0)continue;
- var d=new DOMParser().parseFromString(await r.text(),'text/html');
- var same=portal?d.body&&d.body.classList.contains('staff-portal'):!!d.getElementById('mainSidebar')&&!d.body.classList.contains('staff-portal');
- harvest(d,r.url,same,same?null:(portal?'.content-wrapper':'.main-container'))}catch(e){}}
-var b=document.body.cloneNode(true);
-[].slice.call(b.querySelectorAll('script,noscript,iframe,template,object,embed,dialog,link,style,.modal,.modal-backdrop,.toast,[class*=loader],[id*=Loader],[class*=whatsapp],.license-grace-banner,input[type=hidden],#staffOptionalEmailReminder,.save-toast')).forEach(function(n){n.remove()});
-[].slice.call(b.querySelectorAll('*')).forEach(function(el){[].slice.call(el.attributes).forEach(function(a){if(/^on/i.test(a.name))el.removeAttribute(a.name)})});
-[].slice.call(b.querySelectorAll('img[src]')).forEach(function(im){im.setAttribute('src',im.src)});
-[].slice.call(b.querySelectorAll('a[href]')).forEach(function(a){a.setAttribute('href',a.href)});
-var slot=portal?(b.querySelector('.content-wrapper section.content > .container-fluid')||b.querySelector('.content-wrapper section.content')):(b.querySelector('.content-wrapper .main-container')||b.querySelector('.content-wrapper'));
-if(!slot)return;slot.innerHTML='<div id=""edu-offline-root""></div>';
-var h1=b.querySelector('.content-header h1');if(h1){h1.id='edu-offline-title';h1.textContent=''}
-var bc=b.querySelector('.content-header .breadcrumb-item.active');if(bc){bc.id='edu-offline-crumb';bc.textContent=''}
-var at={};[].slice.call(document.documentElement.attributes).forEach(function(a){if(/^(class|data-[\w-]+|lang|dir)$/.test(a.name))at[a.name]=a.value});
-chrome.webview.postMessage({edu:'theme-capture',kind:kind,page:location.href,base:base,entries:entries,shell:b.innerHTML,bodyClass:document.body.className,html:at});
-}catch(e){}})();");
+                wv.ExecuteScriptAsync(ThemeCache.CaptureScript);
             }
             catch (Exception ex) { Probe.Log("theme capture: " + ex.Message); }
         }
@@ -373,14 +332,14 @@ chrome.webview.postMessage({edu:'theme-capture',kind:kind,page:location.href,bas
             var current = wv.Source ?? "";
             // The return address is remembered only for school-host pages, never the offline page
             // itself.
-            if (!current.StartsWith("https://app.brarovo/offline.html") &&
+            if (!current.StartsWith(OfflineHub.Url) &&
                 Uri.TryCreate(current, UriKind.Absolute, out var u) && u.Host.ToLowerInvariant() == school.Host)
                 beforeOfflineUrl = current;
             inOffline = true;
             Probe.Info(manual ? "offline_open" : "offline_auto", null);
             if (!locked && view != "none") HideOverlay();
             // "#auto" tells the page it was opened automatically.
-            wv.Navigate("https://app.brarovo/offline.html" + (manual ? "" : "#auto"));
+            wv.Navigate(OfflineHub.Url + (manual ? "" : "#auto"));
             UpdateSyncStatus(SyncEngine.Last);
             // A first sync runs when there is no local copy yet and the network is up.
             if (!HasLocalCopy && OnlineNow()) SyncInBackground(false);

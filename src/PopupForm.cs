@@ -46,10 +46,7 @@ public class PopupForm : Form
 
                 // Same print command as the main window — without it the
                 // record printing inside a popup did nothing.
-                await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-                    "(function(){if(window.__eduPrint)return;window.__eduPrint=1;var orig=window.print;" +
-                    "\r\nwindow.print=function(){try{window.chrome.webview.postMessage({edu:'print'});}catch(e){orig.call(window);}};" +
-                    "\r\nwindow.EduDesktop={print:function(fmt){try{window.chrome.webview.postMessage({edu:'print',format:String(fmt||'')});}catch(e){orig.call(window);}},version:'3.1.0'};})();");
+                await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(PrintService.PrintHookScript);
                 // Only messages whose edu field is print are acted on. A print result is shown
                 // only when the owner is a MainForm.
                 web.CoreWebView2.WebMessageReceived += async (_, e) =>

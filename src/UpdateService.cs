@@ -58,7 +58,7 @@ namespace BraroVo
         protected override void OnStop()
         {
             stopping = true;
-            try { using (var c = new NamedPipeClientStream(".", "BraroVoPro.Update.v1")) c.Connect(300); } catch { }
+            try { using (var c = new NamedPipeClientStream(".", UpdateChannel.PipeName)) c.Connect(300); } catch { }
         }
 
         private void Loop()
@@ -73,7 +73,7 @@ namespace BraroVo
                     security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
                     security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
 
-                    using (var pipe = new NamedPipeServerStream("BraroVoPro.Update.v1", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security))
+                    using (var pipe = new NamedPipeServerStream(UpdateChannel.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security))
                     {
                         pipe.WaitForConnection();
                         if (stopping) break;
