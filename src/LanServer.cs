@@ -233,7 +233,7 @@ namespace BraroVo
 
             long pendingRelay = 0;
             if (store != null)
-                pendingRelay = (long)store.Queue(2000).Count(o => o.Origin != "" && o.Status != "confirmed" && o.Status != "error");
+                pendingRelay = store.Queue(2000).Count(o => o.Origin != "" && o.Status != "confirmed" && o.Status != "error");
 
             return new Dictionary<string, object>
             {

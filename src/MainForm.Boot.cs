@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -9,12 +10,10 @@ namespace BraroVo
 {
     public partial class MainForm : Form
     {
-        private async System.Threading.Tasks.Task RestartEngine()
+        private async Task RestartEngine()
         {
             try
             {
-                string logo = this.school.Url;
-                try { logo = web.CoreWebView2.Source; } catch { }
                 Controls.Remove(web);
                 Controls.Remove(overlay);
                 web.Dispose();
@@ -30,9 +29,8 @@ namespace BraroVo
                 overlay.BringToFront();
                 bar.SendToBack();
                 progress.SendToBack();
-                string data = Paths.WebData;
                 var options = new CoreWebView2EnvironmentOptions { Language = "fr-FR" };
-                env = await CoreWebView2Environment.CreateAsync(null, data, options);
+                env = await CoreWebView2Environment.CreateAsync(null, Paths.WebData, options);
                 view = "boot";
                 await SetupOverlay();
                 await SetupWeb();
@@ -61,23 +59,23 @@ namespace BraroVo
             bool generic = !school.IsSet;
             ShowView("splash", generic ? new Dictionary<string, object> { { "generic", true } } : null);
             var started = DateTime.UtcNow;
-            await System.Threading.Tasks.Task.Delay(250);
+            await Task.Delay(250);
             Boot(18, "Moteur d'affichage Microsoft Edge prêt");
-            await System.Threading.Tasks.Task.Delay(300);
+            await Task.Delay(300);
             if (!generic) RefreshBranding();
             Boot(34, generic ? "Préparation de l'annuaire des établissements" : "Couleurs et logo de l'établissement");
-            await System.Threading.Tasks.Task.Delay(250);
+            await Task.Delay(250);
             Boot(46, "Vérification de la connexion…");
             if (!generic)
             {
                 var netcheck = NetMonitor.CheckAsync(school);
                 // The check is capped at 2500 ms. If it is still running, NetMonitor.Last below
                 // may hold an earlier result.
-                await System.Threading.Tasks.Task.WhenAny(netcheck, System.Threading.Tasks.Task.Delay(2500));
+                await Task.WhenAny(netcheck, Task.Delay(2500));
             }
             else
             {
-                await System.Threading.Tasks.Task.Delay(350);
+                await Task.Delay(350);
             }
             var net = NetMonitor.Last.State;
             Boot(70, net == NetState.Offline ? "Pas d'internet : le mode hors ligne prend le relais" : net == NetState.ServerDown ? "Serveur de l'école injoignable pour le moment" : net == NetState.Unknown ? "Connexion en cours de vérification" : "Connexion vérifiée");
@@ -86,7 +84,7 @@ namespace BraroVo
             if (Auth.SignedIn && OfflineRole)
             {
                 Boot(82, "Ouverture de la copie locale sécurisée…");
-                bool localReady = await System.Threading.Tasks.Task.Run(() => HasLocalCopy);
+                bool localReady = await Task.Run(() => HasLocalCopy);
                 Boot(94, localReady ? "Copie locale prête" : "Copie locale à préparer après l'ouverture");
             }
             else
@@ -97,9 +95,9 @@ namespace BraroVo
             // Keeps the splash up for at least 1800 ms in total: if the steps took 1300 ms, this
             // waits 500; past 1800 ms it waits 0.
             int remaining = Math.Max(0, 1800 - (int)(DateTime.UtcNow - started).TotalMilliseconds);
-            if (remaining > 0) await System.Threading.Tasks.Task.Delay(remaining);
+            if (remaining > 0) await Task.Delay(remaining);
             Boot(100, "Prêt");
-            await System.Threading.Tasks.Task.Delay(420);
+            await Task.Delay(420);
             // Only moves on if nothing else changed the view during the awaits above.
             if (view == "splash")
             {
@@ -127,7 +125,7 @@ namespace BraroVo
                 // Pas encore revenu : on patiente en douceur.
                 int wait = NetMonitor.RetryDelaySeconds(attempt);
                 Post("prepare-wait", new Dictionary<string, object> { { "message", r.Advice }, { "seconds", wait } });
-                await System.Threading.Tasks.Task.Delay(wait * 1000);
+                await Task.Delay(wait * 1000);
                 // The wait can outlast the view; if the user left the prepare screen meanwhile,
                 // this run is abandoned.
                 if (view != "prepare") return;

@@ -43,7 +43,7 @@ namespace BraroVo
             bool gotSample = false;
             // Aucun échantillon en 15 s pendant l'activation : on bascule sur Windows Hello.
             if (context == "test")
-                After(15000, new Action(() =>
+                After(15000, () =>
                 {
                     // Acts only if this scan is still the current one and no sample arrived. A
                     // later StartFinger replaces fingerCts, so this timer then does nothing.
@@ -52,7 +52,7 @@ namespace BraroVo
                         cts.Cancel();
                         EnableFingerByHello();
                     }
-                }));
+                });
             string err = await Biometric.ScanAsync(st =>
             {
                 // Any state other than "scan" counts as a sample, and once set it stays true for
@@ -60,7 +60,7 @@ namespace BraroVo
                 gotSample |= st != "scan";
                 // The state is posted through BeginInvokeSafe, so the callback is not assumed to
                 // run on the UI thread.
-                BeginInvokeSafe(new Action(() => Post("finger-state", new Dictionary<string, object> { { "context", context }, { "state", st } })));
+                BeginInvokeSafe(() => Post("finger-state", new Dictionary<string, object> { { "context", context }, { "state", st } }));
             }, cts.Token);
             Probe.Info("fingerprint_result", new Dictionary<string, object> { { "context", context }, { "message", err ?? "ok" } });
             // Cancellation, including by the 15 s switch to Windows Hello or by StopFinger, ends
@@ -84,7 +84,7 @@ namespace BraroVo
             if (locked && view == "lock")
             {
                 Probe.Info("hello_unlock", new Dictionary<string, object> { { "method", "fingerprint" } });
-                After(650, new Action(UnlockByFinger));
+                After(650, UnlockByFinger);
             }
         }
 
@@ -115,7 +115,7 @@ namespace BraroVo
             Activate();
             focusSink.Focus();
             // Recovery has no Windows Hello fallback or 15 s timeout.
-            string err = await Biometric.ScanAsync(new Action<string>(OnRecoverFingerState), cts.Token);
+            string err = await Biometric.ScanAsync(OnRecoverFingerState, cts.Token);
             if (cts.IsCancellationRequested || err == "canceled" || err == "busy") return;
             if (err != null)
             {
@@ -123,7 +123,7 @@ namespace BraroVo
                 return;
             }
             Post("finger-state", new Dictionary<string, object> { { "context", "recover" }, { "state", "ok" } });
-            After(600, new Action(FinishRecover));
+            After(600, FinishRecover);
         }
 
         // Liste des vidéos d'aide.

@@ -61,7 +61,7 @@ namespace BraroVo
             CheckNet();
 
             Hello.AvailableAsync().ContinueWith<bool>(OnHelloAvailability);
-            Task.Run(new Action(RunStartupChores));
+            Task.Run(RunStartupChores);
 
             var halfDayTimer = new System.Windows.Forms.Timer();
             // 43200000 ms = 12 hours.
@@ -227,8 +227,7 @@ namespace BraroVo
                         // The WebView2 object is read here on the UI thread, because it cannot be
                         // accessed inside Task.Run.
                         string ua = web.CoreWebView2.Settings.UserAgent;
-                        Dictionary<string, object> copy = msg;
-                        await Task.Run(() => ThemeCache.SaveAsync(copy, ua));
+                        await Task.Run(() => ThemeCache.SaveAsync(msg, ua));
                     }
                     return;
                 }

@@ -180,7 +180,7 @@ namespace BraroVo
         {
             // Callbacks from other threads may arrive before the handle exists or after disposal.
             // In that case the action is dropped.
-            try { if (IsHandleCreated && !IsDisposed) BeginInvoke((Delegate)a); } catch { }
+            try { if (IsHandleCreated && !IsDisposed) BeginInvoke(a); } catch { }
         }
 
         public static System.Drawing.Icon LoadIcon()

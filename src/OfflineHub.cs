@@ -193,14 +193,11 @@ namespace BraroVo {
                         if (store == null) { Reply(id, true, new object[0], null); break; }
                         // At most 500 ops are returned.
                         var ops = store.Queue(500);
-                        // The cast makes Select yield objects, which gives a List of objects for
-                        // the reply.
-                        var raw = ops.Select((Func<LocalStore.Op, object>)(o => new Dictionary<string, object> {
+                        Reply(id, true, ops.Select(o => new Dictionary<string, object> {
                             { "op", o.Id }, { "entity", o.Entity }, { "entityLabel", SyncEngine.LabelOf(o.Entity) },
                             { "label", o.Label }, { "status", o.Status }, { "error", o.Error }, { "created", o.Created },
                             { "sent", o.Sent }, { "attempts", o.Attempts }
-                        }));
-                        Reply(id, true, raw.ToList(), null);
+                        }).ToList(), null);
                         break;
                     }
                     case "requeue":
