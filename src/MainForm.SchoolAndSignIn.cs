@@ -145,7 +145,7 @@ namespace BraroVo
         {
             // Captured before the await so that it reflects the state before the account is
             // resumed.
-            bool lockedBeforeSwitch = Auth.SignedIn && !locked && (siteReady || switching);
+            bool openBeforeSwitch = Auth.SignedIn && !locked && (siteReady || switching);
             Post("busy", null);
             var r = await Auth.ResumeAccount(school, key);
             if (!r.Ok)
@@ -155,7 +155,7 @@ namespace BraroVo
                 return;
             }
             Probe.Info("account_switch", null);
-            if (lockedBeforeSwitch && LockService.HasPin) await OpenAsNewAccount();
+            if (openBeforeSwitch && LockService.HasPin) await OpenAsNewAccount();
             else { siteReady = false; Continue(); }
         }
 

@@ -51,14 +51,14 @@ namespace BraroVo
                     var h = Changed;
                     if (h != null) h(r);
                     if (r.State == NetState.VerySlow || r.State == NetState.ServerDown || r.State == NetState.Offline)
-                        Probe_Info(r);
+                        ReportState(r);
                 }
                 return r;
             }
             finally { Interlocked.Exchange(ref running, 0); }
         }
 
-        static void Probe_Info(NetReport r)
+        static void ReportState(NetReport r)
         {
             BraroVo.Probe.Info("network_state", new System.Collections.Generic.Dictionary<string, object> {
                 { "state", r.State.ToString() }, { "internet_ms", r.InternetMs }, { "server_ms", r.ServerMs } });

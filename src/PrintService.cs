@@ -110,27 +110,27 @@ namespace BraroVo {
         // "a4"; both end up on the A4 profile.
         try { format = Json.Read("{\"f\":" + await core.ExecuteScriptAsync(DetectScript) + "}")["f"] as string; } catch { format = "a4"; }
       }
-      PrintProfile P = Profile(format ?? "a4");
+      PrintProfile profile = Profile(format ?? "a4");
       // The dialog is used when direct mode is off, no printer is set, or the saved printer is no
       // longer installed.
-      if (!P.Direct || string.IsNullOrEmpty(P.Printer) || !Exists(P.Printer)) {
+      if (!profile.Direct || string.IsNullOrEmpty(profile.Printer) || !Exists(profile.Printer)) {
         core.ShowPrintUI(CoreWebView2PrintDialogKind.Browser);
         return null;
       }
       try {
         CoreWebView2PrintSettings s = env.CreatePrintSettings();
-        s.PrinterName = P.Printer;
+        s.PrinterName = profile.Printer;
         s.ShouldPrintBackgrounds = true;
         s.ShouldPrintHeaderAndFooter = false;
-        s.Copies = P.Copies;
+        s.Copies = profile.Copies;
         s.Orientation = CoreWebView2PrintOrientation.Portrait;
         // Margins are in inches: zero for receipts so the full roll width is used, 0.2 in for
         // sheet formats.
-        s.MarginTop = s.MarginBottom = s.MarginLeft = s.MarginRight = (P.Key == "thermal" ? 0.0 : 0.2);
+        s.MarginTop = s.MarginBottom = s.MarginLeft = s.MarginRight = (profile.Key == "thermal" ? 0.0 : 0.2);
         // Converts millimetres to inches. For example, 80 mm gives about 3.15 in and 210 mm gives
         // about 8.27 in.
-        s.PageWidth = P.WidthMm / 25.4;
-        if (P.HeightMm > 0) s.PageHeight = P.HeightMm / 25.4;
+        s.PageWidth = profile.WidthMm / 25.4;
+        if (profile.HeightMm > 0) s.PageHeight = profile.HeightMm / 25.4;
         else {
           double scrollPx = 900;
           try {
@@ -148,12 +148,12 @@ namespace BraroVo {
           s.PageHeight = Math.Max(2.0, Math.Min(60.0, (scrollPx / 96.0) + 0.4));
         }
         CoreWebView2PrintStatus st = await core.PrintAsync(s);
-        if (st == CoreWebView2PrintStatus.Succeeded) { Probe.Info("print_ok", new Dictionary<string, object>() {{"format", P.Key}, {"mode", "direct"}}); return "Imprimé sur « " + P.Printer + " » (" + P.Label + ")."; }
-        Probe.Info("print_error", new Dictionary<string, object>() {{"format", P.Key}, {"status", st.ToString()}});
+        if (st == CoreWebView2PrintStatus.Succeeded) { Probe.Info("print_ok", new Dictionary<string, object>() {{"format", profile.Key}, {"mode", "direct"}}); return "Imprimé sur « " + profile.Printer + " » (" + profile.Label + ")."; }
+        Probe.Info("print_error", new Dictionary<string, object>() {{"format", profile.Key}, {"status", st.ToString()}});
         core.ShowPrintUI(CoreWebView2PrintDialogKind.Browser);
         // Only an unavailable printer produces a message; other failures just leave the dialog
         // open.
-        return st == CoreWebView2PrintStatus.PrinterUnavailable ? "Imprimante « " + P.Printer + " » indisponible : choisissez-en une autre." : null;
+        return st == CoreWebView2PrintStatus.PrinterUnavailable ? "Imprimante « " + profile.Printer + " » indisponible : choisissez-en une autre." : null;
       } catch (Exception x) { Probe.Crash(x, "print_direct", false); core.ShowPrintUI(CoreWebView2PrintDialogKind.Browser); return null; }
     }
 
@@ -214,17 +214,17 @@ namespace BraroVo {
 
     // Page de test : rend un cadre dimensionné au mm exact du format choisi.
     public static string TestPage(string key, string school) {
-      PrintProfile P = Profile(key);
-      if (string.IsNullOrEmpty(P.Printer)) return "Choisissez d'abord une imprimante pour « " + P.Label + " ».";
+      PrintProfile profile = Profile(key);
+      if (string.IsNullOrEmpty(profile.Printer)) return "Choisissez d'abord une imprimante pour « " + profile.Label + " ».";
       try {
         using (var doc = new PrintDocument()) {
-          doc.PrinterSettings.PrinterName = P.Printer;
-          if (!doc.PrinterSettings.IsValid) return "Imprimante « " + P.Printer + " » introuvable.";
-          doc.DocumentName = "BraroVo Pro — test " + P.Label;
+          doc.PrinterSettings.PrinterName = profile.Printer;
+          if (!doc.PrinterSettings.IsValid) return "Imprimante « " + profile.Printer + " » introuvable.";
+          doc.DocumentName = "BraroVo Pro — test " + profile.Label;
           // PaperSize takes hundredths of an inch: A4 gives 827 × 1169, and an 80 mm receipt at a
           // fixed 120 mm height gives 315 × 472.
-          int wHund = (int)Math.Round(P.WidthMm / 25.4 * 100), hHund = (int)Math.Round((P.HeightMm > 0 ? P.HeightMm : 120) / 25.4 * 100);
-          doc.DefaultPageSettings.PaperSize = new PaperSize(P.Label, wHund, hHund);
+          int wHund = (int)Math.Round(profile.WidthMm / 25.4 * 100), hHund = (int)Math.Round((profile.HeightMm > 0 ? profile.HeightMm : 120) / 25.4 * 100);
+          doc.DefaultPageSettings.PaperSize = new PaperSize(profile.Label, wHund, hHund);
           // Margins of 10 hundredths, which is 0.1 in on each side.
           doc.DefaultPageSettings.Margins = new Margins(10, 10, 10, 10);
           doc.PrintPage += (s, e) => {
@@ -241,8 +241,8 @@ namespace BraroVo {
               StringFormat center = new StringFormat() { Alignment = StringAlignment.Center };
               g.DrawString("BraroVo Pro", title, Brushes.Black, new RectangleF(m.Left, y, m.Width, 40 * scale), center); y += 34 * scale;
               g.DrawString(school ?? "", body, Brushes.Black, new RectangleF(m.Left, y, m.Width, 22 * scale), center); y += 26 * scale;
-              g.DrawString("Page de test — " + P.Label + " (" + P.WidthMm + (P.HeightMm > 0 ? " × " + P.HeightMm : "") + " mm)", body, Brushes.Black, new RectangleF(m.Left + 6, y, m.Width - 12, 40 * scale), center); y += 40 * scale;
-              g.DrawString("Imprimante : " + P.Printer + "\nDate : " + DateTime.Now.ToString("dd/MM/yyyy HH:mm") + "\nAccents : é è à ç ô ù — 1 234 567,89 FC\nSi le cadre est complet, le format est correct.",
+              g.DrawString("Page de test — " + profile.Label + " (" + profile.WidthMm + (profile.HeightMm > 0 ? " × " + profile.HeightMm : "") + " mm)", body, Brushes.Black, new RectangleF(m.Left + 6, y, m.Width - 12, 40 * scale), center); y += 40 * scale;
+              g.DrawString("Imprimante : " + profile.Printer + "\nDate : " + DateTime.Now.ToString("dd/MM/yyyy HH:mm") + "\nAccents : é è à ç ô ù — 1 234 567,89 FC\nSi le cadre est complet, le format est correct.",
                 small, Brushes.Black, new RectangleF(m.Left + 8, y, m.Width - 16, m.Bottom - y - 8));
             }
             // The test always fits on one page.

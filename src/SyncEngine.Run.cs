@@ -323,7 +323,7 @@ namespace BraroVo
                 long until = 0;
                 int batches = 0;
                 int got = 0;
-                bool full1 = true; // premier lot : repart de zéro si demandé (full)
+                bool firstPage = true; // premier lot : repart de zéro si demandé (full)
                 while (true)
                 {
                     Dictionary<string, object> page = await Call(http, t, HttpMethod.Get, url, null, ct);
@@ -336,8 +336,8 @@ namespace BraroVo
                     // Server rows are cleared only on a full pull (since = 0), and only after the
                     // first page has arrived. A failed first request therefore leaves the old copy
                     // in place. Later pages add to what the first page wrote.
-                    if (full1 && since == 0) store.ClearServerRows(table);
-                    full1 = false;
+                    if (firstPage && since == 0) store.ClearServerRows(table);
+                    firstPage = false;
                     if (rlist.Count > 0) store.Upsert(table, idField, rlist);
                     got += rlist.Count;
                     p.Received += rlist.Count;
