@@ -13,12 +13,12 @@ public class ProgressStrip : Control
     readonly System.Windows.Forms.Timer t = new() { Interval = 16 };
     float pos, target;
     bool active;
-    public System.Drawing.Color Accent = System.Drawing.Color.FromArgb(245, 158, 11);
+    public Color Accent = Color.FromArgb(245, 158, 11);
 
     public ProgressStrip()
     {
         DoubleBuffered = true;
-        BackColor = System.Drawing.Color.FromArgb(11, 19, 36);
+        BackColor = Color.FromArgb(11, 19, 36);
         t.Tick += (_, _) =>
         {
             // While active, the target closes 2% of its gap to 0.95 per tick but is capped at
@@ -40,7 +40,7 @@ public class ProgressStrip : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         if (pos <= 0) return;
-        using var b = new System.Drawing.SolidBrush(Accent);
+        using var b = new SolidBrush(Accent);
         e.Graphics.FillRectangle(b, 0, 0, Width * pos, Height);
     }
 }
