@@ -36,11 +36,4 @@ public partial class MainForm : Form
             Probe.Crash(ex, "sync_background", false);
         }
     }
-
-    internal struct CopyData
-    {
-        public nint dwData;
-        public int cbData;
-        public nint lpData;
-    }
 }

@@ -107,6 +107,14 @@ namespace BraroVo
             base.WndProc(ref m);
         }
 
+        // The WM_COPYDATA payload: the link as UTF-16 text.
+        internal struct CopyData
+        {
+            public nint dwData;
+            public int cbData;
+            public nint lpData;
+        }
+
         // ── L'écran de la surcouche ─────────────────────────────────
 
         /// <summary>Posts {"type": type, ...data} to the overlay page.</summary>
